@@ -84,6 +84,12 @@ namespace GlobalRecipes.Tests
             Assert.Contains("$item_bronze", game.Player.m_knownRecipes);
             Assert.Equal(1, gui.m_craftingPanelUpdates);
             Assert.Equal(new[] { "[GlobalRecipes] Synced 2 new discoveries" }, game.Hud.m_messages);
+
+            game.EnterWorld("Midgard");
+            game.AddPeer(1);
+            game.Player.OnSpawned();
+
+            Assert.Single(game.Sent(1, RPC_RequestFullSync));
         }
 
         [Fact]
@@ -113,6 +119,7 @@ namespace GlobalRecipes.Tests
             game.Player.AddKnownStation(new CraftingStation { m_name = "$piece_forge" });
             game.Player.AddKnownStation(new CraftingStation { m_name = "$piece_forge", m_level = 2 });
             game.Player.AddKnownText("$lore_1", "Odin");
+            new GameObject("Other").AddComponent<Player>().AddKnownItem(Item("$item_iron").m_itemData);
             game.Advance(1f);
 
             Assert.Empty(game.Sent(1, RPC_DeltaSync));
@@ -213,17 +220,17 @@ namespace GlobalRecipes.Tests
             using var game = new TestGame(withPlayer: false);
             game.AddPeer(2);
             game.Receive(2, RPC_RequestFullSync, Catalog("$item_copper"));
-            game.EnterWorld("Midgard");
-            game.AddPeer(2);
-            game.Receive(2, RPC_RequestFullSync, Catalog());
-
-            Assert.Equal(new[] { "$item_copper" }, game.Sent(2, RPC_FullSync).Single().Materials);
-
             game.EnterWorld("Valhalla");
             game.AddPeer(2);
             game.Receive(2, RPC_RequestFullSync, Catalog());
 
             Assert.True(game.Sent(2, RPC_FullSync).Single().IsEmpty);
+
+            game.EnterWorld("Midgard");
+            game.AddPeer(2);
+            game.Receive(2, RPC_RequestFullSync, Catalog());
+
+            Assert.Equal(new[] { "$item_copper" }, game.Sent(2, RPC_FullSync).Single().Materials);
         }
 
         [Fact]
