@@ -189,8 +189,6 @@ namespace UnityEngine
             this.x = x;
             this.y = y;
         }
-
-        public override string ToString() => $"({x:F1}, {y:F1})";
     }
 
     public class Sprite : Object
